@@ -7,9 +7,9 @@ namespace JamCast.Runtime.Provisioning
     public interface IOBSProvisioner : IHostedService
     {
         /// <summary>
-        /// Returns both file paths and the WebSocket password for the named instance. The progress
-        /// callback is optional.
+        /// Returns the named instance's WebSocket URL, its WebSocket password and the path of its
+        /// no-screen PNG. The progress callback is optional.
         /// </summary>
-        Task<(string sceneCollectionFilePath, string userJsonFilePath, string webSocketPassword)> ProvisionOBSInstance(string instanceName, int port, Action<double>? provisioningProgress = null, bool noLaunch = false);
+        Task<(string webSocketUrl, string webSocketPassword, string noScreenPngPath)> ProvisionOBSInstance(string instanceName, int port, Action<double>? provisioningProgress = null, bool noLaunch = false);
     }
 }
