@@ -54,7 +54,7 @@ app.MapPost("/connect/token", async (HttpRequest request) =>
     var refreshToken = NewSecret();
     accessTokens[accessToken] = true;
     refreshTokens[refreshToken] = true;
-    return Results.Json(new { access_token = accessToken, refresh_token = refreshToken, token_type = "Bearer", expires_in = (int)tokenLifetime.TotalSeconds });
+    return Results.Json(new { access_token = accessToken, refresh_token = refreshToken });
 });
 
 app.MapGet("/api/jamcast/events", (string? jwt) =>
