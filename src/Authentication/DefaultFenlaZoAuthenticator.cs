@@ -45,7 +45,7 @@ namespace JamCast.Runtime.Authentication
         /// </summary>
         private const string _listeningPrefix = "http://localhost:{__PORT__}/";
         /// <summary>
-        /// Rewritten in place once a port is chosen, so it is not const.
+        /// Set from _listeningPrefix each time a port is chosen, so it is not const.
         /// </summary>
         private string _redirectUri = "http://localhost:{__PORT__}/callback";
 
@@ -63,8 +63,8 @@ namespace JamCast.Runtime.Authentication
         }
 
         /// <summary>
-        /// On an error status this returns the current access token and the given refresh token
-        /// unchanged. A success body without refresh_token makes GetProperty throw.
+        /// On an error status this returns a null access token, and the caller signs in through the
+        /// browser again. A success body without refresh_token keeps the given refresh token.
         /// </summary>
         private async Task<(string, string)> RefreshAsync(string refreshToken)
         {
@@ -83,13 +83,13 @@ namespace JamCast.Runtime.Authentication
                     using (var json = JsonDocument.Parse(await tokenResponse.Content.ReadAsStringAsync()))
                     {
                         _logger.LogInformation("Successfully updated user's refresh and access token from refresh_token grant.");
-                        return (json.RootElement.GetProperty("access_token").GetString(), json.RootElement.GetProperty("refresh_token").GetString());
+                        return (json.RootElement.GetProperty("access_token").GetString(), json.RootElement.TryGetProperty("refresh_token", out var rotated) ? rotated.GetString() : refreshToken);
                     }
                 }
                 else
                 {
                     _logger.LogError("Failed to use refresh token to obtain new access token! Got error: " + await tokenResponse.Content.ReadAsStringAsync());
-                    return (_accessToken, refreshToken);
+                    return (null!, refreshToken);
                 }
             }
         }
@@ -119,6 +119,12 @@ namespace JamCast.Runtime.Authentication
                 {
                     this._logger.LogInformation("Need to refresh access token during runtime...");
                     (_accessToken, _refreshToken) = await RefreshAsync(_refreshToken);
+                    if (_accessToken == null)
+                    {
+                        // Refused: start again from auth.json, and from there the browser login.
+                        this._authenticated = false;
+                        return await AuthenticateAsync();
+                    }
                     _renewAt = GetAccessTokenExpiry(_accessToken);
 
                     var newContents = JsonConvert.SerializeObject(new SerializedToken
@@ -137,8 +143,15 @@ namespace JamCast.Runtime.Authentication
 
             if (File.Exists(_tokenPath))
             {
-                var savedToken = JsonConvert.DeserializeObject<SerializedToken>(await File.ReadAllTextAsync(_tokenPath));
-                // A file that deserializes to null falls through to the browser login.
+                SerializedToken? savedToken = null;
+                try
+                {
+                    savedToken = JsonConvert.DeserializeObject<SerializedToken>(await File.ReadAllTextAsync(_tokenPath));
+                }
+                catch (Newtonsoft.Json.JsonException)
+                {
+                }
+                // A file that deserializes to null, or does not parse, falls through to the browser login.
                 if (savedToken != null)
                 {
                     this._logger.LogInformation("Loaded authentication information from disk.");
@@ -146,7 +159,6 @@ namespace JamCast.Runtime.Authentication
                     _accessToken = savedToken.AccessToken;
                     _refreshToken = savedToken.RefreshToken;
                     _renewAt = savedToken.ExpiresAtUtc;
-                    this._authenticated = true;
 
                     // With no refresh token and an expiring access token, this falls to the else
                     // branch and a full login.
@@ -155,26 +167,31 @@ namespace JamCast.Runtime.Authentication
                         this._logger.LogInformation("Obtaining new access token with refresh token, because the access token has (maybe almost) expired.");
                         (var newAccessToken, var newRefreshToken) = await RefreshAsync(savedToken.RefreshToken);
 
-                        this._logger.LogInformation("Refreshed access token on load.");
-                        _accessToken = newAccessToken;
-                        _refreshToken = newRefreshToken;
-                        _renewAt = GetAccessTokenExpiry(_accessToken);
-                        this._authenticated = true;
-
-                        var newContents = JsonConvert.SerializeObject(new SerializedToken
+                        // A refused refresh falls through to the browser login.
+                        if (newAccessToken != null)
                         {
-                            EventId = _eventId,
-                            AccessToken = _accessToken,
-                            RefreshToken = _refreshToken,
-                            ExpiresAtUtc = _renewAt,
-                        });
-                        await File.WriteAllTextAsync(_tokenPath, newContents);
+                            this._logger.LogInformation("Refreshed access token on load.");
+                            _accessToken = newAccessToken;
+                            _refreshToken = newRefreshToken;
+                            _renewAt = GetAccessTokenExpiry(_accessToken);
+                            this._authenticated = true;
 
-                        return (_eventId, _accessToken);
+                            var newContents = JsonConvert.SerializeObject(new SerializedToken
+                            {
+                                EventId = _eventId,
+                                AccessToken = _accessToken,
+                                RefreshToken = _refreshToken,
+                                ExpiresAtUtc = _renewAt,
+                            });
+                            await File.WriteAllTextAsync(_tokenPath, newContents);
+
+                            return (_eventId, _accessToken);
+                        }
                     }
                     else if ((_renewAt - 300) > currentTime)
                     {
                         this._logger.LogInformation("Returning access token that was on disk, because it's still up-to-date.");
+                        this._authenticated = true;
                         return (_eventId, _accessToken);
                     }
                     else
@@ -216,7 +233,7 @@ namespace JamCast.Runtime.Authentication
             }
 
             // Continue with opening the browser...
-            this._redirectUri = this._redirectUri.Replace("{__PORT__}", usePort.ToString());
+            this._redirectUri = _listeningPrefix.Replace("{__PORT__}", usePort.ToString()) + "callback";
             string authUrl = $"https://id.login.example/connect/authorize?client_id={HttpUtility.UrlEncode(_clientId)}&scope=offline_access&response_type=code&redirect_uri={HttpUtility.UrlEncode(this._redirectUri)}";
             // UseShellExecute is needed to open a URL in the default browser. Without it the URL
             // is treated as an executable.
@@ -324,7 +341,6 @@ namespace JamCast.Runtime.Authentication
                 }
             }
 
-            this._authenticated = true;
             _accessToken = accessToken;
             _refreshToken = refreshToken;
             _renewAt = GetAccessTokenExpiry(accessToken);
@@ -334,6 +350,7 @@ namespace JamCast.Runtime.Authentication
                 throw new InvalidOperationException($"Time conversion is bogus!");
             }
             _eventId = eventId;
+            this._authenticated = true;
             _logger.LogInformation("Successfully authorized you for event '" + eventId + "'.");
 
             var serialized = JsonConvert.SerializeObject(new SerializedToken

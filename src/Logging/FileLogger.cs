@@ -54,8 +54,12 @@ internal class FileLogger : ILogger
 
         try
         {
-            _writer.WriteLine((prefix + message + exceptionMessage).TrimEnd());
-            _writer.Flush();
+            // Every logger from the provider shares this writer.
+            lock (_writer)
+            {
+                _writer.WriteLine((prefix + message + exceptionMessage).TrimEnd());
+                _writer.Flush();
+            }
         }
         catch (ObjectDisposedException)
         {

@@ -73,8 +73,11 @@ namespace JamCast.Runtime.Logging
 
                 exception += $"{ex.StackTrace}\n";
                 exception += "-------------";
-                this._writer.WriteLine(exception);
-                this._writer.Flush();
+                lock (this._writer)
+                {
+                    this._writer.WriteLine(exception);
+                    this._writer.Flush();
+                }
             };
         }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -42,7 +43,7 @@ public class DefaultOBSProvisioner : IOBSProvisioner, IHostedService
     private readonly Action<Process> _trackProcess;
     private readonly IServiceProvider _serviceProvider;
     private readonly SemaphoreSlim _semaphore;
-    private Dictionary<string, OBSInstance> _instances;
+    private ConcurrentDictionary<string, OBSInstance> _instances;
 
     private class OBSInstance
     {
@@ -60,7 +61,7 @@ public class DefaultOBSProvisioner : IOBSProvisioner, IHostedService
         _serviceProvider = serviceProvider;
 
         _semaphore = new SemaphoreSlim(1);
-        _instances = new Dictionary<string, OBSInstance>();
+        _instances = new ConcurrentDictionary<string, OBSInstance>();
     }
 
     public async Task<(string?, string?, string?)> ProvisionOBSInstance(string instanceName, int port, Action<double> provisioningProgress, bool noLaunch = false)
@@ -153,6 +154,7 @@ public class DefaultOBSProvisioner : IOBSProvisioner, IHostedService
                     _logger.LogInformation(string.Format("#{0}: Downloading {1} because it doesn't exist...", i+1, Path.GetFileName(file.Item1)));
                     using var httpClient = new HttpClient();
                     HttpResponseMessage response = await httpClient.GetAsync(file.Item2);
+                    response.EnsureSuccessStatusCode();
                     Stream contentStream = await response.Content.ReadAsStreamAsync();
 
                     try
@@ -162,7 +164,7 @@ public class DefaultOBSProvisioner : IOBSProvisioner, IHostedService
                             var length = response?.Content.Headers.ContentLength ?? 0;
                             await contentStream.CopyToAsync(stream, length, (long bytesRead) =>
                             {
-                                double percentCompleteForFile = (double)bytesRead / length;
+                                double percentCompleteForFile = length > 0 ? (double)bytesRead / length : 0;
                                 float weightForFile = (0.9f / downloadFiles.Count);
                                 float baseForFile = ((i * (0.9f / downloadFiles.Count)));
                                 provisioningProgress?.Invoke(baseForFile + (percentCompleteForFile * weightForFile));
@@ -272,7 +274,7 @@ public class DefaultOBSProvisioner : IOBSProvisioner, IHostedService
             {
                 _trackProcess(obsProcess);
             }
-            _instances.Add(instanceName, new OBSInstance()
+            _instances.TryAdd(instanceName, new OBSInstance()
             {
                 Process = obsProcess,
                 URL = $"ws://localhost:{port}",

@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Net;
 using System.Threading.Tasks;
 using JamCast.Runtime.Authentication;
 using JamCast.Runtime.Configuration.Client;
@@ -67,7 +69,7 @@ namespace JamCast.Runtime.Tests
         }
 
         [Fact]
-        public async Task RefusedRefreshKeepsTheSavedAccessToken()
+        public async Task RefusedRefreshSignsInThroughTheBrowserAgainOnLoadAndWhileRunning()
         {
             FreshLocalApplicationData.Create();
             var (_, accessToken) = await NewAuthenticator().AuthenticateAsync();
@@ -76,10 +78,55 @@ namespace JamCast.Runtime.Tests
             saved.ExpiresAtUtc = DateTimeOffset.UtcNow.ToUnixTimeSeconds() - 10;
             WriteAuthJson(saved);
 
-            var (_, kept) = await NewAuthenticator().AuthenticateAsync();
+            var (_, onLoad) = await NewAuthenticator().AuthenticateAsync();
 
-            Assert.Equal(accessToken, kept);
-            Assert.Equal(accessToken, ReadAuthJson().AccessToken);
+            Assert.NotEqual(accessToken, onLoad);
+            Assert.Equal(onLoad, ReadAuthJson().AccessToken);
+
+            // Still fresh on load, due for renewal on the next call.
+            saved = ReadAuthJson();
+            saved.RefreshToken = "never-issued";
+            saved.ExpiresAtUtc = DateTimeOffset.UtcNow.ToUnixTimeSeconds() + 302;
+            WriteAuthJson(saved);
+            var authenticator = NewAuthenticator();
+            Assert.Equal(onLoad, (await authenticator.AuthenticateAsync()).Item2);
+            await Task.Delay(TimeSpan.FromSeconds(3));
+
+            var (_, whileRunning) = await authenticator.AuthenticateAsync();
+
+            Assert.NotEqual(onLoad, whileRunning);
+            Assert.Equal(whileRunning, ReadAuthJson().AccessToken);
+        }
+
+        [Fact]
+        public async Task FailedBrowserLoginLeavesTheAuthenticatorSignedOut()
+        {
+            FreshLocalApplicationData.Create();
+            var (_, accessToken) = await NewAuthenticator().AuthenticateAsync();
+            var saved = ReadAuthJson();
+            saved.RefreshToken = "";
+            saved.ExpiresAtUtc = DateTimeOffset.UtcNow.ToUnixTimeSeconds() - 10;
+            WriteAuthJson(saved);
+            var authenticator = NewAuthenticator();
+
+            // Every callback port taken, so the browser login fails.
+            var taken = Enumerable.Range(51947, 6).Select(port =>
+            {
+                var listener = new HttpListener();
+                listener.Prefixes.Add($"http://localhost:{port}/");
+                listener.Start();
+                return listener;
+            }).ToList();
+            try
+            {
+                await Assert.ThrowsAsync<Exception>(() => authenticator.AuthenticateAsync());
+            }
+            finally
+            {
+                taken.ForEach(listener => listener.Close());
+            }
+
+            Assert.NotEqual(accessToken, (await authenticator.AuthenticateAsync()).Item2);
         }
     }
 }

@@ -1,5 +1,8 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using System.Threading;
 using JamCast.Runtime.Logging;
 using Microsoft.Extensions.Logging;
 using Xunit;
@@ -31,6 +34,30 @@ namespace JamCast.Runtime.Tests
             var version = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "version.txt"));
             Assert.StartsWith("Running build version: " + version + Environment.NewLine, log);
             Assert.Contains("fail: JamCast.Category[7]\n      first line\n      second line\n      System.InvalidOperationException: boom", log);
+        }
+
+        [Fact]
+        public void LoggersOnSeveralThreadsWriteWholeEntries()
+        {
+            var logs = Path.Combine(FreshLocalApplicationData.Create(), "jamcast", "logs");
+
+            using (var provider = new FileLoggerProvider())
+            {
+                var threads = Enumerable.Range(0, 4).Select(thread => new Thread(() =>
+                {
+                    var logger = provider.CreateLogger("Thread" + thread);
+                    for (var entry = 0; entry < 20000; entry++)
+                    {
+                        logger.LogInformation("entry {Entry}", entry);
+                    }
+                })).ToList();
+                threads.ForEach(thread => thread.Start());
+                threads.ForEach(thread => thread.Join());
+            }
+
+            var lines = File.ReadAllLines(Path.Combine(logs, "Log.txt"));
+            Assert.Equal(1 + 4 * 20000 * 2, lines.Length);
+            Assert.Equal(4 * 20000, lines.Count(line => Regex.IsMatch(line, @"^info: Thread\d\[0\]$")));
         }
     }
 }
