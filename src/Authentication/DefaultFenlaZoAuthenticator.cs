@@ -49,9 +49,9 @@ namespace JamCast.Runtime.Authentication
         /// </summary>
         private string _redirectUri = "http://localhost:{__PORT__}/callback";
 
-        public DefaultFenlaZoAuthenticator(ICommonEndpointConfiguration clientEndpointConfiguration, ILogger<DefaultFenlaZoAuthenticator> logger)
+        public DefaultFenlaZoAuthenticator(ICommonEndpointConfiguration endpointConfiguration, ILogger<DefaultFenlaZoAuthenticator> logger)
         {
-            this._endpointConfiguration = clientEndpointConfiguration;
+            this._endpointConfiguration = endpointConfiguration;
             this._logger = logger;
             this._tokenPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                 System.Runtime.InteropServices.RuntimeInformation.IsOSPlatform(System.Runtime.InteropServices.OSPlatform.Windows)
