@@ -21,7 +21,7 @@ namespace JamCast.Runtime.Provisioning;
 public static class StreamExtensions
 {
     public static async Task CopyToAsync(this Stream source, Stream destination, long length, Action<long> progress,
-        System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken), int bufferSize = 4096)
+        CancellationToken cancellationToken = default, int bufferSize = 4096)
     {
         byte[] buffer = new byte[bufferSize];
         long totalRead = 0;
@@ -166,7 +166,7 @@ public class DefaultOBSProvisioner : IOBSProvisioner, IHostedService
                             {
                                 double percentCompleteForFile = length > 0 ? (double)bytesRead / length : 0;
                                 float weightForFile = (0.9f / downloadFiles.Count);
-                                float baseForFile = ((i * (0.9f / downloadFiles.Count)));
+                                float baseForFile = i * weightForFile;
                                 provisioningProgress?.Invoke(baseForFile + (percentCompleteForFile * weightForFile));
                             });
                         }
@@ -195,7 +195,7 @@ public class DefaultOBSProvisioner : IOBSProvisioner, IHostedService
 
                     ZipFile.ExtractToDirectory(file.Item1, file.Item2, overwriteFiles: true);
 
-                    provisioningProgress?.Invoke((float)(0.9f+((float)(i+1)/extractFiles.Count)*0.09f));
+                    provisioningProgress?.Invoke(0.9f+((float)(i+1)/extractFiles.Count)*0.09f);
                 }
             }
 
@@ -292,12 +292,12 @@ public class DefaultOBSProvisioner : IOBSProvisioner, IHostedService
         }
     }
     
-    public Task StartAsync(System.Threading.CancellationToken cancellationToken)
+    public Task StartAsync(CancellationToken cancellationToken)
     {
         return Task.CompletedTask;
     }
 
-    public Task StopAsync(System.Threading.CancellationToken cancellationToken)
+    public Task StopAsync(CancellationToken cancellationToken)
     {
         _logger.LogInformation(String.Format("OBS provisioner is receiving StopAsync call, attempting to shutdown {0} instances of OBS.", _instances.Count));
 
